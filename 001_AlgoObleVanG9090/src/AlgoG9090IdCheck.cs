@@ -2,7 +2,6 @@ using System;
 using System.Collections.ObjectModel;
 using System.Threading;
 using AlgoBase;
-using AlgoBase.Pic;
 using AlgoFoundation;
 using AlgoPhy;
 using DataIO.Logger;
