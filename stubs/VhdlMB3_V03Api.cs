@@ -177,8 +177,9 @@ namespace AlgoPhy
                 return;
             }
             var start = (int)MBReadMemory(Address);
+            var end = Math.Min(length, (int)MBReadMemory(DataLength));
             var status = 0u;
-            for (var offset = 0; offset + 4 <= Math.Min(length, MBReadMemory(DataLength)) && status == 0; offset += 4)
+            for (var offset = 0; offset + 4 <= end && status == 0; offset += 4)
             {
                 var expected = BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan(offset));
                 if (expected == 0)
