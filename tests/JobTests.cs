@@ -41,7 +41,9 @@ namespace Tests
 
             Assert.False(Host.Load(false, programmer, 0).DoEmptySocketTest());
             Assert.False(programmer.VioUp || programmer.VccUp);
-            Assert.True(Host.Load(false, new VhdlMB3_V03Api(null), 0).DoEmptySocketTest());
+            var empty = new VhdlMB3_V03Api(null);
+            Assert.True(Host.Load(false, empty, 0).DoEmptySocketTest());
+            Assert.False(empty.VioUp || empty.VccUp);
         }
     }
 
@@ -150,8 +152,7 @@ namespace Tests
             algo.PowerUp.Run();
             algo.G9090Data.SetUpMicroBlaze();
 
-            // SetupInterface answers false when the status word reads 0.
-            Assert.False(design.SetupInterface(true));
+            Assert.True(design.SetupInterface(true));
             Assert.Equal(1u, programmer.MBReadMemory(MbRegister.MB_INTERFACE_DATA_MSB_FIRST));
             Assert.Equal(0u, design.Easyboot_Detect_Device(6));
             var data = new byte[8];

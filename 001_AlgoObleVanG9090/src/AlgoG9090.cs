@@ -51,8 +51,8 @@ namespace AlgoObleVanG9090
         }
 
         /// <summary>
-        /// Returns true only when the detect echo never comes back; a socket with a chip is powered
-        /// down again and reports false.
+        /// Returns true only when the detect echo never comes back; the socket is powered down
+        /// again either way.
         /// </summary>
         public override bool DoEmptySocketTest()
         {
@@ -109,10 +109,9 @@ namespace AlgoObleVanG9090
                     }
                 }
             }
-            // The socket is left powered here, since PowerDown only runs on the chip-present path.
+            PowerDown.Run();
             if (detect == false)//empty socket
             { return (true); }
-            PowerDown.Run();
             return isSocketEmpty;
         }
 

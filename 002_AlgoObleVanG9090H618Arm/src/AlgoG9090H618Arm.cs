@@ -57,7 +57,7 @@ namespace AlgoObleVanG9090H618Arm
             BusyTimeoutMs = 500;
 
             IoVoltageLevels = VoltageLevels.V_0_33;
-            // Pins marked SKIP are left out of the pin resource filter; EX14 and EX3 are the pins
+            // EX7/EX8 carry the UART; EX14 and EX3 are the pins
             // toggled during power-up.
             PinResourceFilter = new string[] { "EX7&SKIP", "EX8&SKIP", "EX14", "EX3&SKIP" };
 

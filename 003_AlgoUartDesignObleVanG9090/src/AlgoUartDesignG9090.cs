@@ -148,7 +148,7 @@ namespace AlgoUartDesignObleVanG9090
 
             Logger.Info("Serial --- Init Interface - Status:{0:X} ", status);
 
-            return status != 0x00000000;
+            return status == 0x00000000;
         }
 
         public uint FDA_Download(uint delaySec)
