@@ -82,7 +82,7 @@ namespace AlgoObleVanG9090
         /// </summary>
         public void SetUpMicroBlaze()
         {
-            MicroBlazeHandler.LoadByteCode(_params.AlgoUartDesignG9090, (IAlgoFpgaApi)_api);
+            MicroBlazeHandler.LoadByteCode(_params.AlgoUartDesignG9090, _api);
             HandshakeWithMbCodeAtStartup();
             _api.UART_Setup(115200, 3, "EX8", "EX7");
         }

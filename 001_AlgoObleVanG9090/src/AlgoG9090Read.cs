@@ -90,7 +90,7 @@ namespace AlgoObleVanG9090
                 cmdrd2B[3] = (byte)(loopcnt >> 8);
 
                 // calculate check sum value
-                cmdrd2B[4] = (byte)CalculateCS(cmdrd2B, (cmdrd2B.Length - 1));
+                cmdrd2B[4] = CalculateCS(cmdrd2B, cmdrd2B.Length - 1);
                 _api.UART_Write(cmdrd2B, cmdrd2B.Length);
                 _api.UART_Read(rspdat, rspdat.Length, 10000, true);
 
@@ -120,7 +120,7 @@ namespace AlgoObleVanG9090
             _currentRegion = region;
             // _startOffset is used only for the log line in Read; startSliceIndex 2 with
             // 0x100-byte slices and a base of 0 gives 0x200.
-            _startOffset = (uint)((long)_memStartAddr + startSliceIndex * region.SliceSizeBytes);
+            _startOffset = (uint)(_memStartAddr + startSliceIndex * region.SliceSizeBytes);
         }
 
         public void EndRange(int[] rangeCrcs)

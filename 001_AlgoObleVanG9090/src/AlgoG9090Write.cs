@@ -99,7 +99,7 @@ namespace AlgoObleVanG9090
                 
                 // read uid_08 of efuse block8
                 cmdrd2B[2] = 8;
-                cmdrd2B[4] = (byte)(CalculateCS(cmdrd2B, (cmdrd2B.Length - 1)));
+                cmdrd2B[4] = CalculateCS(cmdrd2B, cmdrd2B.Length - 1);
                 _api.UART_Write(cmdrd2B, cmdrd2B.Length);
                 _api.UART_Read(rspdRD2B, rspdRD2B.Length, 10000, true);
                 // The word is assembled little-endian from response bytes 2 to 5, e.g. 78 56 34 12
@@ -121,7 +121,7 @@ namespace AlgoObleVanG9090
 
 
                 cmdrd2B[2] = 9;
-                cmdrd2B[4] = (byte)(CalculateCS(cmdrd2B, (cmdrd2B.Length - 1)));
+                cmdrd2B[4] = CalculateCS(cmdrd2B, cmdrd2B.Length - 1);
                 _api.UART_Write(cmdrd2B, cmdrd2B.Length);
                 _api.UART_Read(rspdRD2B, rspdRD2B.Length, 10000, true);
                 _params.UID_09 = rspdRD2B[2];
@@ -139,7 +139,7 @@ namespace AlgoObleVanG9090
                 // 0xA4 and 0xA5 give SEC_DBG_CFG_A4 and SEC_DBG_CFG_A5; byte 2 change means the
                 // checksum is recalculated below.
                 cmdrd2B[2] = 0xA4;
-                cmdrd2B[4] = (byte)(CalculateCS(cmdrd2B, (cmdrd2B.Length - 1)));
+                cmdrd2B[4] = CalculateCS(cmdrd2B, cmdrd2B.Length - 1);
                 _api.UART_Write(cmdrd2B, cmdrd2B.Length);
                 _api.UART_Read(rspdRD2B, rspdRD2B.Length, 10000, true);
                 _params.SEC_DBG_CFG_A4 = rspdRD2B[2];
@@ -155,7 +155,7 @@ namespace AlgoObleVanG9090
 
 
                 cmdrd2B[2] = 0xA5;
-                cmdrd2B[4] = (byte)(CalculateCS(cmdrd2B, (cmdrd2B.Length - 1)));
+                cmdrd2B[4] = CalculateCS(cmdrd2B, cmdrd2B.Length - 1);
                 _api.UART_Write(cmdrd2B, cmdrd2B.Length);
                 _api.UART_Read(rspdRD2B, rspdRD2B.Length, 10000, true);
                 _params.SEC_DBG_CFG_A5 = rspdRD2B[2];
