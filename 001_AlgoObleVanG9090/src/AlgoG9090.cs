@@ -56,7 +56,6 @@ namespace AlgoObleVanG9090
         /// </summary>
         public override bool DoEmptySocketTest()
         {
-            bool isSocketEmpty = false;
             PowerUp.Run();
             // UART at 115200 baud on pins EX8/EX7; the same setup is repeated after the bytecode
             // handshake in SetUpMicroBlaze.
@@ -112,7 +111,7 @@ namespace AlgoObleVanG9090
             PowerDown.Run();
             if (detect == false)//empty socket
             { return (true); }
-            return isSocketEmpty;
+            return false;
         }
 
         public AlgoG9090()

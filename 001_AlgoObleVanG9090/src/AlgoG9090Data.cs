@@ -95,7 +95,7 @@ namespace AlgoObleVanG9090
             var byteString = new StringBuilder();
             foreach (var c in buffer)
             {
-                byteString.Append(String.Format($@" {c:X2}"));
+                byteString.Append($" {c:X2}");
             }
 
             return byteString.ToString();
@@ -125,7 +125,7 @@ namespace AlgoObleVanG9090
             {
                 foreach (var c in buffer)
                 {
-                    byteString.Append(String.Format($@"{c:X2} "));
+                    byteString.Append($"{c:X2} ");
                 }
             }
             Logger.Info(byteString.ToString());
@@ -139,7 +139,7 @@ namespace AlgoObleVanG9090
             {
                 foreach (var c in buffer)
                 {
-                    byteString.Append(String.Format($@"{c:X4} "));
+                    byteString.Append($"{c:X4} ");
                 }
             }
             Logger.Info(byteString.ToString());

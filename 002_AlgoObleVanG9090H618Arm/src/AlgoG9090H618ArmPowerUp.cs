@@ -32,8 +32,7 @@ namespace AlgoObleVanG9090H618Arm
 
         public void Run()
         {
-            string strPrefix = " *** G9090H618Arm - PowerUp";
-            Logger.Info(strPrefix);  
+            Logger.Info(" *** G9090H618Arm - PowerUp");
 
             //Turn off the main board power.
             _api.MBControl(MBControlE.OFF, true);

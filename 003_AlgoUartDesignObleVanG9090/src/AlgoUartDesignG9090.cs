@@ -124,9 +124,7 @@ namespace AlgoUartDesignObleVanG9090
 
         public bool SetupInterface(bool dataMsbFirst)
         {
-            var temp = (uint)(dataMsbFirst ? 1 : 0);
-
-            _api.MBWriteMemory(temp, MbRegister.MB_INTERFACE_DATA_MSB_FIRST);
+            _api.MBWriteMemory(dataMsbFirst ? 1u : 0u, MbRegister.MB_INTERFACE_DATA_MSB_FIRST);
             _api.MBWriteMemory(0x00000000, MbRegister.MB_COMMAND_DELAY);
             // Direction and command delay must be written before INIT, since the processor reads
             // them when it runs the command.
