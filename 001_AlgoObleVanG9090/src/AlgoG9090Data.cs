@@ -11,6 +11,7 @@ using static AlgoPhy.VhdlMB3_V02Api;
 using AlgoObleVanG9090;
 using AlgoUartDesignObleVanG9090;
 using DataIO.Viper.DriverInterface.Driver;
+using MbRegister = AlgoUartDesignObleVanG9090.AlgoUartDesignG9090.MbRegister;
 
 namespace AlgoObleVanG9090
 {
@@ -53,26 +54,26 @@ namespace AlgoObleVanG9090
             Logger.Info(" UART --- Init ByteCode Done.");
 
             uint tmp;
-            // The value at 0x10 is only logged as the bytecode version.
-            tmp = _api.MBReadMemory(0x10, false);
+            // The value in MB_DATA is only logged as the bytecode version.
+            tmp = _api.MBReadMemory(MbRegister.MB_DATA, false);
             Logger.Info(" Serial --- Version from JTAG c-code: " + String.Format("{0:X8}", tmp));
             for (var i = 0; i < 10; i++)
             {
-                tmp = _api.MBReadMemory(0x0000, false);
+                tmp = _api.MBReadMemory(MbRegister.MB_STATUS_WORD, false);
                 Logger.Info(" Serial --- Check if ByteCode is running 1st HS: " + String.Format("{0:X8}", tmp));
-                if (tmp == 0x120055AA) break;// 0x120055AA means running
+                if (tmp == MbRegister.HS_CODE1) break;// 0x120055AA means running
             }
-            if (tmp != 0x120055AA) throw new ViperException(ErrorCodes.FpgaExecutionError, " MB - ByteCode did not start up. ");
+            if (tmp != MbRegister.HS_CODE1) throw new ViperException(ErrorCodes.FpgaExecutionError, " MB - ByteCode did not start up. ");
 
             _api.MBWriteMemory(0x000F, 0x00000004, false);// 1st HS write 0x00000004
 
             for (int i = 0; i < 10; i++)
             {
-                tmp = _api.MBReadMemory(0x0000, false);
+                tmp = _api.MBReadMemory(MbRegister.MB_STATUS_WORD, false);
                 Logger.Info(" Serial --- Check if ByteCode is running 2nd HS: " + String.Format("{0:X8}", tmp));
-                if (tmp == 0x6700AA55) break;
+                if (tmp == MbRegister.HS_CODE2) break;
             }
-            if (tmp != 0x6700AA55) throw new ViperException(ErrorCodes.FpgaExecutionError, " MB - ByteCode did not react to first initial handshake. ");
+            if (tmp != MbRegister.HS_CODE2) throw new ViperException(ErrorCodes.FpgaExecutionError, " MB - ByteCode did not react to first initial handshake. ");
 
         }
         
